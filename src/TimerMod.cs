@@ -4,6 +4,8 @@ using Il2CppInterop.Runtime.Injection;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(POGMods.Timer.TimerMod), "POG Timer", POGMods.Timer.TimerMod.VERSION, "modmaker")]
+
 namespace POGMods.Timer;
 
 /// <summary>
