@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Il2CppGame.Gameplay;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 

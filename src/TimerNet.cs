@@ -2,7 +2,6 @@ using System;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace POGMods.Timer;
 
