@@ -10,11 +10,11 @@ namespace POGMods.Timer;
 /// Always running: created by <see cref="TimerMod.OnInitializeMelon"/>,
 /// alive for the whole game.
 ///
-/// <para>Host: read <c>GameMode_Round</c> and broadcast, others: listen for the host's packages.
+/// <para>Host: read <c>GameMode_Round</c> and broadcast, others: listen for the host's packets.
 /// The role is re-evaluated every <see cref="PollInterval"/>, because the manager gets its
 /// role asynchronously, after the bootstrap has already run.
-/// Each package carries the time received, the client counts down in between,
-/// packages missed are overwritten by the next.</para>
+/// Each packet carries the time received, the client counts down in between,
+/// packets missed are overwritten by the next.</para>
 /// </summary>
 public class TimerBehaviour : MonoBehaviour
 {
@@ -49,7 +49,7 @@ public class TimerBehaviour : MonoBehaviour
 
     public TimerBehaviour(IntPtr ptr) : base(ptr) { }
 
-    /// <summary>Polls at PollInterval, the countdown in between is extrapolated from the packages.</summary>
+    /// <summary>Polls at PollInterval, the countdown in between is extrapolated from the packets.</summary>
     private void Update()
     {
         // Unscaled time keeps polling going when the game's time scale is zero.

@@ -72,11 +72,11 @@ internal sealed class TimerNet
     /// <summary>Host side: on a round change, but at least once every SendInterval.</summary>
     public void HostTick(NetworkManager nm, TimerState now, bool sendEnabled)
     {
-        // At most one empty package is sent: after it, _lastSent.Active is false and nothing more
+        // At most one empty packet is sent: after it, _lastSent.Active is false and nothing more
         // goes out.
         if (!sendEnabled)
         {
-            // switched off mid-round: one empty package so that clients stop counting
+            // switched off mid-round: one empty packet so that clients stop counting
             if (_sentAny && _lastSent.Active)
                 Send(nm, TimerState.None);
             return;
@@ -102,7 +102,7 @@ internal sealed class TimerNet
         if (cmm == null)
             return;
 
-        // The writer is sized to exactly one package (9 bytes) and disposed by using.
+        // The writer is sized to exactly one packet (9 bytes) and disposed by using.
         using var writer = new FastBufferWriter(TimerPacket.Size, Allocator.Temp);
         try
         {
@@ -157,7 +157,7 @@ internal sealed class TimerNet
         }
     }
 
-    /// <summary>For display: last package, extrapolated with the time passed since (if still fresh enough).</summary>
+    /// <summary>For display: last packet, extrapolated with the time passed since (if still fresh enough).</summary>
     public TimerState ClientState()
     {
         if (!_hasReceived || !_received.Active)
@@ -168,7 +168,7 @@ internal sealed class TimerNet
             return TimerState.None;             // host disconnected: the countdown disappears
 
         var s = _received;
-        // Example: a package said 42.0 s and arrived 1.3 s ago, giving 40.7 s, shown as 00:40.
+        // Example: a packet said 42.0 s and arrived 1.3 s ago, giving 40.7 s, shown as 00:40.
         s.Remaining = Mathf.Max(0f, s.Remaining - elapsed);
         return s;
     }
@@ -177,7 +177,7 @@ internal sealed class TimerNet
     {
         try
         {
-            // Only packages from the server are taken. Unnamed messages from other clients are
+            // Only packets from the server are taken. Unnamed messages from other clients are
             // ignored.
             if (sender != NetworkManager.ServerClientId)
                 return;
@@ -222,7 +222,7 @@ internal sealed class TimerNet
     }
 }
 
-/// <summary>Wire format of the timer package.</summary>
+/// <summary>Wire format of the timer packet.</summary>
 internal static class TimerPacket
 {
     public const uint Magic = 0x54474F50;   // "POGT" on the wire (little-endian)
@@ -262,7 +262,7 @@ internal static class TimerPacket
         s = new TimerState
         {
             Active = (f & FlagActive) != 0,
-            // NaN/Inf/negative from a broken remote package would produce "−∞s" on the clients
+            // NaN/Inf/negative from a broken remote packet would produce "−∞s" on the clients
             Remaining = float.IsFinite(remaining) ? Math.Max(0f, remaining) : 0f,
             Warning = (f & FlagWarning) != 0,
         };
