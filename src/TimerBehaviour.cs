@@ -79,7 +79,6 @@ public class TimerBehaviour : MonoBehaviour
     {
         _net ??= new TimerNet(TimerMod.Log);
 
-        var settings = TimerMod.Settings!;
         var nm = NetworkManager.Singleton;
         var role = TimerNet.RoleOf(nm);
         // _role starts as None, so the first Host or Client reading triggers RoleChanged.
@@ -94,7 +93,7 @@ public class TimerBehaviour : MonoBehaviour
             case NetRole.Host:
             {
                 var now = ReadRound();
-                _net.HostTick(nm, now, settings.SendToClients);
+                _net.HostTick(nm, now, TimerMod.Settings!.SendToClients);
                 Show(now);                 // host does not listen to his own broadcast
                 break;
             }
